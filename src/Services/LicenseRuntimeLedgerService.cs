@@ -391,7 +391,7 @@ internal sealed class LicenseRuntimeLedgerService : IDisposable
         }
     }
 
-    private string? RecoverPendingInitialization(LicenseRuntimeAnchor anchor)
+    private string RecoverPendingInitialization(LicenseRuntimeAnchor anchor)
     {
         try
         {
